@@ -76,8 +76,8 @@ namespace AldaTra
                 // A length of 2 or less can only hold the terminators, so no reader is listed.
                 if (readerBufLen <= 2) { Console.WriteLine("NO_READER"); return; }
 
-                // readerBufLen counts UTF-16 characters, not bytes, because CharSet.Auto binds the
-                // Unicode entry point, so the byte size is twice the count. For example, 20
+                // readerBufLen counts UTF-16 characters, not bytes, because CharSet.Unicode binds
+                // the Unicode entry point, so the byte size is twice the count. For example, 20
                 // characters need a 40-byte buffer.
                 IntPtr buf = Marshal.AllocHGlobal((int)readerBufLen * 2);
                 try
@@ -93,7 +93,7 @@ namespace AldaTra
                     // limit that offset is compared against.
                     while (offset < (int)(readerBufLen - 2) * 2)
                     {
-                        string name = Marshal.PtrToStringAuto(IntPtr.Add(buf, offset));
+                        string name = Marshal.PtrToStringUni(IntPtr.Add(buf, offset));
                         if (string.IsNullOrEmpty(name)) break;
                         readers.Add(name);
                         // This moves past the name and its null terminator at 2 bytes per
@@ -390,19 +390,19 @@ namespace AldaTra
             public const uint SCARD_STATE_UNAWARE = 0x0000;
             public const uint SCARD_STATE_PRESENT = 0x0020;
 
-            [DllImport("winscard.dll", CharSet = CharSet.Auto)]
+            [DllImport("winscard.dll", CharSet = CharSet.Unicode)]
             public static extern int SCardEstablishContext(uint dwScope, IntPtr pvReserved1, IntPtr pvReserved2, out IntPtr phContext);
 
-            [DllImport("winscard.dll", CharSet = CharSet.Auto)]
+            [DllImport("winscard.dll", CharSet = CharSet.Unicode)]
             public static extern int SCardListReaders(IntPtr hContext, string mszGroups, IntPtr mszReaders, ref uint pcchReaders);
 
-            [DllImport("winscard.dll", CharSet = CharSet.Auto)]
+            [DllImport("winscard.dll", CharSet = CharSet.Unicode)]
             public static extern int SCardGetStatusChange(IntPtr hContext, uint dwTimeout, [In, Out] READERSTATE[] rgReaderStates, uint cReaders);
 
             [DllImport("winscard.dll")]
             public static extern int SCardReleaseContext(IntPtr hContext);
 
-            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
             public struct READERSTATE
             {
                 public string szReader;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -14,6 +15,7 @@ namespace AldaTra.Tests
     public class BridgeTests : IDisposable
     {
         private static readonly string Root = FindRoot();
+        private static readonly string Exe = Path.Combine(Root, "src", "bin", "Debug", "net48", "DscNativeBridge.exe");
         private readonly string home = Directory.CreateTempSubdirectory("dscbridge").FullName;
 
         public void Dispose()
@@ -36,8 +38,6 @@ namespace AldaTra.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            if (program == "mono")
-                info.ArgumentList.Add(Path.Combine(Root, "src", "bin", "Debug", "net48", "DscNativeBridge.exe"));
             foreach (string arg in args)
                 info.ArgumentList.Add(arg);
             info.Environment["XDG_CONFIG_HOME"] = home;
@@ -54,7 +54,7 @@ namespace AldaTra.Tests
 
         private (int Code, string Out, string Err) Bridge(params string[] args)
         {
-            return Run("mono", "", args);
+            return Run("mono", "", new[] { Exe }.Concat(args).ToArray());
         }
 
         // A self-signed RSA 2048 certificate with a software key, imported with its key into the
@@ -107,7 +107,7 @@ namespace AldaTra.Tests
         [InlineData("Reader A;Reader B", "PRESENT:Reader A")]
         public void DetectReportsTheReaderHoldingACard(string readers, string expected)
         {
-            var result = Run("mono", readers, "detect");
+            var result = Run("mono", readers, Exe, "detect");
             Assert.Equal(0, result.Code);
             Assert.Equal(expected, result.Out);
         }
@@ -126,11 +126,9 @@ namespace AldaTra.Tests
         {
             X509Certificate2 cert = AddCertificate();
             byte[] data = Encoding.UTF8.GetBytes("bytes to sign");
-            StringBuilder serial = new StringBuilder();
-            for (int i = 0; i < cert.SerialNumber.Length; i += 2)
-                serial.Append(i == 0 ? "" : ":").Append(cert.SerialNumber.Substring(i, 2).ToLowerInvariant());
+            string serial = BitConverter.ToString(Convert.FromHexString(cert.SerialNumber)).Replace('-', ':').ToLowerInvariant();
 
-            var result = Bridge("sign", serial.ToString(), "\"1234\"", DataFile(data));
+            var result = Bridge("sign", serial, "\"1234\"", DataFile(data));
 
             Assert.Equal(0, result.Code);
             byte[] signature = Convert.FromBase64String(result.Out);

@@ -68,8 +68,8 @@ namespace AldaTra
             IntPtr hContext = IntPtr.Zero;
             try
             {
-                int rc2 = WinSCard.SCardEstablishContext(WinSCard.SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out hContext);
-                if (rc2 != 0 || hContext == IntPtr.Zero) { Console.WriteLine("NO_READER"); return; }
+                int rc = WinSCard.SCardEstablishContext(WinSCard.SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out hContext);
+                if (rc != 0 || hContext == IntPtr.Zero) { Console.WriteLine("NO_READER"); return; }
 
                 uint readerBufLen = 0;
                 WinSCard.SCardListReaders(hContext, null, IntPtr.Zero, ref readerBufLen);

@@ -333,15 +333,15 @@ namespace AldaTra
 
             // The file holds base64 text. Surrounding whitespace is trimmed before decoding, and
             // malformed base64 throws, which ends with exit code 2.
-            string hashB64 = File.ReadAllText(dataFile);
-            byte[] hashBytes = Convert.FromBase64String(hashB64.Trim());
+            string dataB64 = File.ReadAllText(dataFile);
+            byte[] dataBytes = Convert.FromBase64String(dataB64.Trim());
 
             RSA rsa = cert.GetRSAPrivateKey();
             if (rsa == null) throw new Exception("Cannot access RSA key. Insert USB token and enter PIN.");
 
             // SignData computes the SHA-256 digest of the decoded bytes itself. The decoded bytes
             // are therefore treated as data to hash, not as a finished digest.
-            byte[] signature = rsa.SignData(hashBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            byte[] signature = rsa.SignData(dataBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             Console.WriteLine(Convert.ToBase64String(signature));
         }
 

@@ -258,7 +258,7 @@ namespace AldaTra
             store.Close();
             // The output is always a JSON array, and it is "[]" when no certificate passes the
             // filters.
-            Console.WriteLine("[" + string.Join(",", certs.ToArray()) + "]");
+            Console.WriteLine("[" + string.Join(",", certs) + "]");
         }
 
         private static void TryPreAuthPin(string pin)
